@@ -11,7 +11,7 @@ internal sealed class BasicPageParser : MediaParserBase
 {
     public BasicPageParser() { }
 
-    public void ParseMedia(ref MediaInfo mediaInfo)
+    public override void ParseMediaInfo(ref MediaInfo mediaInfo)
     {
         string buf = string.Empty;
         CookieContainer cookieContainer = mediaInfo.Cookie.Cookies;

@@ -17,7 +17,7 @@ internal sealed class DurationParser : MediaParserBase
 
 	/// <summary>Parsing video page</summary>
 	/// <param name="mediaInfo">MediaInfo object reference</param>
-	public void ParseMediaInfo(ref MediaInfo mediaInfo)
+	public override void ParseMediaInfo(ref MediaInfo mediaInfo)
     {
 		
         string resp = string.Empty;

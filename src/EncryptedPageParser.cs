@@ -13,7 +13,7 @@ internal sealed class EncryptedPageParser : MediaParserBase
 {
     public EncryptedPageParser() { }
 
-    public void ParseMedia(ref MediaInfo mediaInfo)
+    public override void ParseMediaInfo(ref MediaInfo mediaInfo)
     {
         string requestBuffer = string.Empty;
         CookieContainer cookieContainer = mediaInfo.Cookie.Cookies;

@@ -10,7 +10,7 @@ internal sealed class IndexedPageParser : MediaParserBase
 {
     public IndexedPageParser() { }
 
-    public void ParseMedia(ref MediaInfo mediaInfo)
+    public override void ParseMediaInfo(ref MediaInfo mediaInfo)
     {
         string buf = string.Empty;
         CookieContainer cookieContainer = mediaInfo.Cookie.Cookies;

@@ -3,6 +3,7 @@ using System;
 using System.Net;
 using System.Text.RegularExpressions;
 using WebProcessor;
+using ParserLib;
 using System.Collections.Generic;
 
 /// <summary>
@@ -58,7 +59,7 @@ internal sealed class ShowPageParser : MediaParserBase
     /// Throws Exception when the page URL doesn't match or no player URL is found, and
     /// ParsingException when a request fails.
     /// </summary>
-    public void ParseMedia(ref MediaInfo mediaInfo)
+    public override void ParseMediaInfo(ref MediaInfo mediaInfo)
     {
         Match urlMatch = Regex.Match(mediaInfo.PageUrl, StringDecryptor.cr(1915188998));
         string domain = string.Empty;
@@ -121,7 +122,7 @@ internal sealed class ShowPageParser : MediaParserBase
         mediaInfo.Cookie.Cookies = new CookieContainer();
 
         MediaPageParser mediaPageParser = new MediaPageParser();
-        mediaPageParser.ResolveQualities(ref mediaInfo);
+        mediaPageParser.ParseMediaInfo(ref mediaInfo);
     }
 
     /// <summary>

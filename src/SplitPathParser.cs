@@ -16,7 +16,7 @@ internal sealed class SplitPathParser : MediaParserBase
 
 	/// <summary>Parsing video page</summary>
 	/// <param name="mediaInfo">MediaInfo object reference</param>
-	public void ParseMediaInfo(ref MediaInfo mediaInfo)
+	public override void ParseMediaInfo(ref MediaInfo mediaInfo)
     {
         string resp = string.Empty;
         System.Net.CookieContainer myCookie = mediaInfo.Cookie.Cookies;

@@ -11,7 +11,7 @@ internal sealed class ThumbFallbackParser : MediaParserBase
 {
     public ThumbFallbackParser() { }
 
-    public void ParseMedia(ref MediaInfo mediaInfo)
+    public override void ParseMediaInfo(ref MediaInfo mediaInfo)
     {
         string buf = string.Empty;
         CookieContainer cookieContainer = mediaInfo.Cookie.Cookies;

@@ -12,7 +12,7 @@ internal sealed class TitleMetaParser : MediaParserBase
 {
     public TitleMetaParser() { }
 
-    public void ParseMedia(ref MediaInfo mediaInfo)
+    public override void ParseMediaInfo(ref MediaInfo mediaInfo)
     {
         string buf = string.Empty;
         CookieContainer cookieContainer = mediaInfo.Cookie.Cookies;

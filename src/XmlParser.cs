@@ -18,7 +18,7 @@ internal sealed class XmlParser : MediaParserBase
 
 	/// <summary>Parsing video page</summary>
 	/// <param name="mediaInfo">MediaInfo object reference</param>
-	public void ParseMediaInfo(ref MediaInfo mediaInfo)
+	public override void ParseMediaInfo(ref MediaInfo mediaInfo)
     {
         string resp = string.Empty;
         System.Net.CookieContainer _webCookie = mediaInfo.Cookie.Cookies;

@@ -37,7 +37,7 @@ namespace ParserLib
         /// RegionException, ParsingException or a plain Exception. On return, QualityInfos is never
         /// empty.
         /// </summary>
-        public void ResolveQualities(ref MediaInfo mediaInfo)
+        public override void ParseMediaInfo(ref MediaInfo mediaInfo)
         {
             if (!string.IsNullOrEmpty(mediaInfo.Login.Login) && !string.IsNullOrEmpty(mediaInfo.Login.Password))
             {
