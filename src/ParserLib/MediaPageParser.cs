@@ -894,6 +894,12 @@ namespace ParserLib
             try
             {
                 tryParseBannerPage(ref mediaInfo, Id);
+
+                Hashtable urlTable = null;
+                if (tryParseUrlMap(source, ref urlTable))
+                    foreach (string Key in urlTable.Keys)
+                        if (qualityLabels.ContainsKey(Key))
+                            mediaInfo.QualityInfos.Add(getQualityInfo(Key, (string)urlTable[Key], (string)qualityLabels[Key]));
             }
             catch (ParsingException)
             {
