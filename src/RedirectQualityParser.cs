@@ -40,9 +40,9 @@ internal sealed class RedirectQualityParser : MediaParserBase
         string durationValue = string.Empty;
 
         WebParser.getHtmlElement(resp, "duration=", "\"", ref durationValue);
-		// int.Parse throws FormatException when the duration marker is missing or not numeric, so
-		// the whole parse fails.
-		mediaInfo.Duration = int.Parse(durationValue);
+		// A missing or non-numeric duration leaves Duration as it was.
+		int duration;
+		if (int.TryParse(durationValue, out duration)) mediaInfo.Duration = duration;
 
         #endregion
 
@@ -98,12 +98,12 @@ internal sealed class RedirectQualityParser : MediaParserBase
 		}
 
 		// Calculate File Size
-		foreach (CommonLib.QualityInfo qualityDetail in mediaInfo.QualityInfos)
+		foreach (CommonLib.QualityInfo qualityDetail in mediaInfo.QualityInfos.ToArray())
 		{
 		    if(string.IsNullOrEmpty(qualityDetail.MediaUrl))
 		    {
 				mediaInfo.QualityInfos.Remove(qualityDetail);
-				break;
+				continue;
 		    }
 		    
 		    int mediaSize = 0;

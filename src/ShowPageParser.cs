@@ -105,8 +105,8 @@ internal sealed class ShowPageParser : MediaParserBase
 
     /// <summary>
     /// Takes the forward target up to the first ';' and parses it with MediaPageParser. The
-    /// reassignment through ref drops the caller's record, so its proxy and cookies are not carried
-    /// over, and the new record starts with an empty cookie jar.
+    /// reassignment through ref drops the caller's record; only its proxy is carried over, and the
+    /// new record starts with an empty cookie jar.
     /// </summary>
     private void ParseRedirect(ref MediaInfo mediaInfo, string buf)
     {
@@ -115,7 +115,9 @@ internal sealed class ShowPageParser : MediaParserBase
         if (string.IsNullOrEmpty(redirectUrl))
             throw new Exception();
 
+        ProxyInfo proxy = mediaInfo.Proxy;
         mediaInfo = new MediaInfo();
+        mediaInfo.Proxy = proxy;
         mediaInfo.PageUrl = redirectUrl;
         mediaInfo.QualityInfos = new List<QualityInfo>();
         mediaInfo.Cookie = new CookieInfo();
@@ -297,7 +299,7 @@ internal sealed class ShowPageParser : MediaParserBase
     /// <summary>
     /// Explicit per-level URLs win. Otherwise a URL is built only for a positive episode and a
     /// level no higher than MaxQuality. For example, MaxQuality "2" allows Default, Low and Medium
-    /// but returns null for High.
+    /// but returns null for High. A missing or non-numeric episode or MaxQuality returns null.
     /// </summary>
     private string GetQualityUrl(ParsedPageData pageData, ParsedPageData.QualityLevel level)
     {
@@ -308,7 +310,8 @@ internal sealed class ShowPageParser : MediaParserBase
         if (!string.IsNullOrEmpty(pageData.Quality3Url) && level == ParsedPageData.QualityLevel.High)
             return pageData.Quality3Url;
 
-        if (int.Parse(pageData.EpisodeNumber) <= 0 || (int)level > int.Parse(pageData.MaxQuality))
+        int episode, maxQuality;
+        if (!int.TryParse(pageData.EpisodeNumber, out episode) || episode <= 0 || !int.TryParse(pageData.MaxQuality, out maxQuality) || (int)level > maxQuality)
             return null;
 
         // Default keeps this initial suffix; the switch only overrides it for the three named

@@ -159,7 +159,7 @@ public class ParserTests : IDisposable
     }
 
     [Fact]
-    public void RedirectQualityParser_ReadsTitleDurationAndImage()
+    public void RedirectQualityParser_ReadsTitleDurationAndImageAndSkipsMissingDuration()
     {
         string page = server.Add("/redirect", "1915188313Redirect clip1915190277 duration=95\" image=\"" + server.Root + "/r.jpg1915190277");
 
@@ -170,16 +170,12 @@ public class ParserTests : IDisposable
         Assert.Equal(server.Root + "/r.jpg", mediaInfo.ThumbUrl);
         // The qualities come from a hidden redirect template, which the stand-in leaves unusable.
         Assert.Empty(mediaInfo.QualityInfos);
-    }
 
-    [Theory]
-    [InlineData("no duration here")]
-    [InlineData("duration=abc\"")]
-    public void RedirectQualityParser_MissingOrNonNumericDurationThrows(string body)
-    {
-        string page = server.Add("/redirect", "1915188313Redirect clip1915190277 " + body);
+        MediaInfo noDuration = parse(new RedirectQualityParser(), server.Add("/no-duration", "1915188313Redirect clip1915190277 image=\"" + server.Root + "/r.jpg1915190277"));
 
-        Assert.Throws<FormatException>(() => parse(new RedirectQualityParser(), page));
+        Assert.Equal("Redirect clip", noDuration.Title);
+        Assert.Equal(0, noDuration.Duration);
+        Assert.Equal(server.Root + "/r.jpg", noDuration.ThumbUrl);
     }
 
     [Fact]

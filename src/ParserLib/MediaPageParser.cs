@@ -128,12 +128,11 @@ namespace ParserLib
                 parsePageResponse(ref mediaInfo, responseSource, Id);
             }
 
-            foreach (QualityInfo qualityInfo in mediaInfo.QualityInfos)
+            foreach (QualityInfo qualityInfo in mediaInfo.QualityInfos.ToArray())
             {
                 if (string.IsNullOrEmpty(qualityInfo.MediaUrl))
                 {
                     mediaInfo.QualityInfos.Remove(qualityInfo);
-                    break;
                 }
                 else
                 {
@@ -465,9 +464,8 @@ namespace ParserLib
             request.Referer = referer;
             request.ContentLength = bytePostData.Length;
 
-            Stream requestStream = request.GetRequestStream();
-            requestStream.Write(bytePostData, 0, bytePostData.Length);
-            requestStream.Close();
+            using (Stream requestStream = request.GetRequestStream())
+                requestStream.Write(bytePostData, 0, bytePostData.Length);
 
             using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
             {
@@ -608,11 +606,12 @@ namespace ParserLib
 
         /// <summary>
         /// The login and password arrive in TryLoadPage as pageUrl and Id, which parseOptions
-        /// writes into the form fields. The bool result is discarded.
+        /// writes into the form fields. A false result throws LoginException.
         /// </summary>
         private void loginProcess(ref MediaInfo mediaInfo)
         {
-            TryLoadPage(mediaInfo.Login.Login, mediaInfo.Login.Password, ref mediaInfo);
+            if (!TryLoadPage(mediaInfo.Login.Login, mediaInfo.Login.Password, ref mediaInfo))
+                throw new LoginException();
         }
 
         private bool redirectEmbProcess(string goodRequest, ref MediaInfo mediaInfo)
@@ -937,9 +936,8 @@ namespace ParserLib
 
             if (WebParser.parseXML(videoData, StringDecryptor.cr(1915185775), tagDuration, ref values))
             {
-                // A missing duration key throws NullReferenceException here rather than being
-                // skipped.
-                if (!string.IsNullOrEmpty(values[StringDecryptor.cr(1915186077)].ToString()))
+                // A missing duration key is skipped.
+                if (!string.IsNullOrEmpty((string)values[StringDecryptor.cr(1915186077)]))
                     mediaInfo.Duration = Convert.ToInt32(values[StringDecryptor.cr(1915186077)]);
             }
 
