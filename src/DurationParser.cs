@@ -74,7 +74,7 @@ internal sealed class DurationParser : MediaParserBase
 		Aes.AesCrypto AesCrypt = new Aes.AesCrypto();
 		// The result is decrypted with a 256-bit key; the page supplies both the key and the
 		// scrambled text.
-		unScrambledHtml = (string)AesCrypt.decrypt(unScrambledHtml, cipherKey, 256);
+		unScrambledHtml = AesCrypt.decrypt(unScrambledHtml, cipherKey, 256);
 
 		CommonLib.QualityInfo qualityInfo = new CommonLib.QualityInfo();
 

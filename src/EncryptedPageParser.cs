@@ -41,8 +41,8 @@ internal sealed class EncryptedPageParser : MediaParserBase
         src = Uri.UnescapeDataString(src);
 
         AesCrypto aes = new AesCrypto();
-        // 256 is the key size passed to decrypt. The cast requires decrypt to return a string.
-        src = (string)aes.decrypt(src, id, 256);
+        // 256 is the key size passed to decrypt.
+        src = aes.decrypt(src, id, 256);
 
         QualityInfo qualityInfo = new QualityInfo();
         // The container is decided only by ".m3u8" in the decrypted URL.

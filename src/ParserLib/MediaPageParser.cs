@@ -373,7 +373,7 @@ namespace ParserLib
         public bool TryLoadPage(string pageUrl, string Id, ref MediaInfo mediaInfo)
         {
             bool flag = true;
-            string Url = (StringDecryptor.cr(1915186980));
+            string Url = StringDecryptor.cr(1915186980);
             string responseSource = null;
 
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Url);
@@ -392,7 +392,7 @@ namespace ParserLib
                 }
                 finally
                 {
-                    ((IDisposable)responseStreamReader).Dispose();
+                    responseStreamReader.Dispose();
                 }
                 mediaInfo.Cookie.Cookies.Add(response.Cookies);
             }
@@ -493,7 +493,7 @@ namespace ParserLib
                 }
                 finally
                 {
-                    ((IDisposable)readerResponse).Dispose();
+                    readerResponse.Dispose();
                 }
             }
         }
@@ -527,7 +527,7 @@ namespace ParserLib
                 }
                 finally
                 {
-                    ((IDisposable)readerResponse).Dispose();
+                    readerResponse.Dispose();
                 }
             }
 
@@ -568,7 +568,7 @@ namespace ParserLib
                         }
                         finally
                         {
-                            ((IDisposable)readerResponse).Dispose();
+                            readerResponse.Dispose();
                         }
                     }
 
@@ -653,7 +653,7 @@ namespace ParserLib
                 }
                 finally
                 {
-                    ((IDisposable)readerResponse).Dispose();
+                    readerResponse.Dispose();
                 }
             }
 
