@@ -28,10 +28,10 @@ internal sealed class DurationParser : MediaParserBase
 
 		mediaInfo.Cookie.Cookies = myCookie;
 		#region Get Title
-        string format = string.Empty;
+        string title = string.Empty;
 
-		WebParser.getHtmlElement(resp, "<title>", "</title>", ref format);
-		mediaInfo.Title = format;
+		WebParser.getHtmlElement(resp, "<title>", "</title>", ref title);
+		mediaInfo.Title = title;
 		#endregion
 
         #region Get Duration

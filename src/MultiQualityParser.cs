@@ -31,16 +31,16 @@ internal sealed class MultiQualityParser : MediaParserBase
 
         #region Get media title
 
-		string format = string.Empty;
+		string title = string.Empty;
 		    
-		WebParser.getHtmlElement(resp, StringDecryptor.cr(1915189936), StringDecryptor.cr(1915189906), ref format);
-		mediaInfo.Title = format;
+		WebParser.getHtmlElement(resp, StringDecryptor.cr(1915189936), StringDecryptor.cr(1915189906), ref title);
+		mediaInfo.Title = title;
 
-		// Fall back to the page's <title> when the first markers find nothing; format keeps
+		// Fall back to the page's <title> when the first markers find nothing; title keeps
 		// whichever value was found last.
 		if(string.IsNullOrEmpty(mediaInfo.Title))
-		    WebParser.getHtmlElement(resp, "<title>", "</title>", ref format);
-		mediaInfo.Title = format;
+		    WebParser.getHtmlElement(resp, "<title>", "</title>", ref title);
+		mediaInfo.Title = title;
 
 		#endregion
 

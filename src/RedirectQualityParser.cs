@@ -28,10 +28,10 @@ internal sealed class RedirectQualityParser : MediaParserBase
 		mediaInfo.Cookie.Cookies = _webCookie;
 		#region Get Title
 
-		string format = string.Empty;
+		string title = string.Empty;
 		    
-		WebParser.getHtmlElement(resp, StringDecryptor.cr(1915188313), StringDecryptor.cr(1915190277), ref format);
-		mediaInfo.Title = format;
+		WebParser.getHtmlElement(resp, StringDecryptor.cr(1915188313), StringDecryptor.cr(1915190277), ref title);
+		mediaInfo.Title = title;
 		#endregion
 
 

@@ -29,10 +29,10 @@ internal sealed class SplitPathParser : MediaParserBase
 
         #region Get media title
 
-		string format = string.Empty;
+		string title = string.Empty;
 		    
-		WebParser.getHtmlElement(resp, StringDecryptor.cr(1915189812), StringDecryptor.cr(1915189774), ref format);
-		mediaInfo.Title = format;
+		WebParser.getHtmlElement(resp, StringDecryptor.cr(1915189812), StringDecryptor.cr(1915189774), ref title);
+		mediaInfo.Title = title;
 
 		#endregion
         

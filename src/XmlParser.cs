@@ -31,10 +31,10 @@ internal sealed class XmlParser : MediaParserBase
 
 		#region Get Title
 
-		string format = string.Empty;
+		string title = string.Empty;
 		    
-		WebParser.getHtmlElement(resp, "<span id=\"infoTitle\">", StringDecryptor.cr(1915190277), ref format);
-		mediaInfo.Title = format;
+		WebParser.getHtmlElement(resp, "<span id=\"infoTitle\">", StringDecryptor.cr(1915190277), ref title);
+		mediaInfo.Title = title;
 		#endregion
 
 		#region Get Thumb
