@@ -366,11 +366,11 @@ namespace ParserLib
         }
 
         /// <summary>
-        /// This is the sign-in sequence: fetch a fixed page, extract a value from it, then post the
+        /// This is the sign-in sequence: fetch a fixed page, extract the form from it, then post the
         /// form built by parseOptions. Errors from the first fetch propagate. Only failures after
         /// it are caught and turned into false.
         /// </summary>
-        public bool TryLoadPage(string pageUrl, string Id, ref MediaInfo mediaInfo)
+        public bool TryLogin(string login, string password, ref MediaInfo mediaInfo)
         {
             bool flag = true;
             string Url = StringDecryptor.cr(1915186980);
@@ -399,8 +399,8 @@ namespace ParserLib
 
             try
             {
-                string sid = tryGetSid(responseSource);
-                parseOptions(pageUrl, Id, sid, Url, ref mediaInfo);
+                string loginForm = tryGetLoginForm(responseSource);
+                parseOptions(login, password, loginForm, Url, ref mediaInfo);
             }
             catch (Exception ex)
             {
@@ -411,14 +411,14 @@ namespace ParserLib
         }
 
         /// <summary>
-        /// The responseSource argument here is only the value that tryGetSid pulled out, not the
+        /// loginForm is only the part of the sign-in page that tryGetLoginForm pulled out, not the
         /// whole page. Every input tag it contains becomes one name/value pair of the form body.
-        /// With no input tags postData stays null, TrimEnd then throws, and TryLoadPage reports
+        /// With no input tags postData stays null, TrimEnd then throws, and TryLogin reports
         /// false.
         /// </summary>
-        private void parseOptions(string pageUrl, string Id, string responseSource, string referer, ref MediaInfo mediaInfo)
+        private void parseOptions(string login, string password, string loginForm, string referer, ref MediaInfo mediaInfo)
         {
-            Match matchUrl = Regex.Match(responseSource, StringDecryptor.cr(1915189539));
+            Match matchUrl = Regex.Match(loginForm, StringDecryptor.cr(1915189539));
             string Url = null;
 
             if (matchUrl.Success)
@@ -427,7 +427,7 @@ namespace ParserLib
             }
 
             string postData = null;
-            MatchCollection inputMatches = Regex.Matches(responseSource, StringDecryptor.cr(1915186755), RegexOptions.Singleline);
+            MatchCollection inputMatches = Regex.Matches(loginForm, StringDecryptor.cr(1915186755), RegexOptions.Singleline);
             foreach (Match inputMatch in inputMatches)
             {
                 string inputTag = inputMatch.Groups[1].ToString();
@@ -442,8 +442,8 @@ namespace ParserLib
             postData = postData.TrimEnd('&');
             // Each Replace inserts the value right after its field marker. If the marker is absent
             // from the body, the value is silently not sent.
-            postData = postData.Replace(StringDecryptor.cr(1915186745), StringDecryptor.cr(1915186745) + pageUrl);
-            postData = postData.Replace(StringDecryptor.cr(1915186698), StringDecryptor.cr(1915186698) + Id);
+            postData = postData.Replace(StringDecryptor.cr(1915186745), StringDecryptor.cr(1915186745) + login);
+            postData = postData.Replace(StringDecryptor.cr(1915186698), StringDecryptor.cr(1915186698) + password);
 
             // Encoding.ASCII turns any non-ASCII character in the values into '?'.
             byte[] bytePostData = Encoding.ASCII.GetBytes(postData);
@@ -474,11 +474,11 @@ namespace ParserLib
                 var readerResponse = new StreamReader(response.GetResponseStream());
                 try
                 {
-                    string responseSource2 = readerResponse.ReadToEnd();
+                    string responseSource = readerResponse.ReadToEnd();
                     // Sign-in counts as successful only when the body lacks the failure marker,
                     // the status is 302, and tryGetEmbFlv returns true. Each failure throws a bare
-                    // Exception for TryLoadPage to catch.
-                    if (responseSource2.Contains(StringDecryptor.cr(1915186873)))
+                    // Exception for TryLogin to catch.
+                    if (responseSource.Contains(StringDecryptor.cr(1915186873)))
                     {
                         throw new Exception();
                     }
@@ -514,7 +514,7 @@ namespace ParserLib
                 mediaInfo.Cookie.Cookies = new CookieContainer();
             }
             webRequest.CookieContainer = mediaInfo.Cookie.Cookies;
-            string Id = null;
+            string responseSource = null;
 
             using (HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse())
             {
@@ -522,8 +522,7 @@ namespace ParserLib
                 StreamReader readerResponse = new StreamReader(webResponse.GetResponseStream());
                 try
                 {
-                    // Id is reused here to hold the response body, not an identifier.
-                    Id = readerResponse.ReadToEnd();
+                    responseSource = readerResponse.ReadToEnd();
                 }
                 finally
                 {
@@ -532,7 +531,7 @@ namespace ParserLib
             }
 
             {
-                Match matchResponse = Regex.Match(Id, StringDecryptor.cr(1915186840));
+                Match matchResponse = Regex.Match(responseSource, StringDecryptor.cr(1915186840));
                 string mediaUrl = null;
                 if (matchResponse.Success)
                 {
@@ -558,7 +557,7 @@ namespace ParserLib
 
                         try
                         {
-                            Id = readerResponse.ReadToEnd();
+                            responseSource = readerResponse.ReadToEnd();
 
                             if (!new Uri(mediaUrl).Host.Contains(StringDecryptor.cr(1915190306)) && webResponse.StatusCode == HttpStatusCode.Found)
                             {
@@ -598,19 +597,19 @@ namespace ParserLib
         /// A failed match yields an empty string, not null, because Groups[1] of a failed Match is
         /// empty.
         /// </summary>
-        private string tryGetSid(string responseSource)
+        private string tryGetLoginForm(string responseSource)
         {
-            Match matchSid = Regex.Match(responseSource, StringDecryptor.cr(1915185482), RegexOptions.Singleline);
-            return matchSid.Groups[1].ToString();
+            Match matchLoginForm = Regex.Match(responseSource, StringDecryptor.cr(1915185482), RegexOptions.Singleline);
+            return matchLoginForm.Groups[1].ToString();
         }
 
         /// <summary>
-        /// The login and password arrive in TryLoadPage as pageUrl and Id, which parseOptions
-        /// writes into the form fields. A false result throws LoginException.
+        /// TryLogin hands the login and password to parseOptions, which writes them into the form
+        /// fields. A false result throws LoginException.
         /// </summary>
         private void loginProcess(ref MediaInfo mediaInfo)
         {
-            if (!TryLoadPage(mediaInfo.Login.Login, mediaInfo.Login.Password, ref mediaInfo))
+            if (!TryLogin(mediaInfo.Login.Login, mediaInfo.Login.Password, ref mediaInfo))
                 throw new LoginException();
         }
 
