@@ -61,7 +61,7 @@ namespace ParserLib
 
             try
             {
-                Id = tryGetIdFromBannerUrl(mediaInfo.PageUrl);
+                Id = tryGetIdFromPageUrl(mediaInfo.PageUrl);
             }
             catch
             {
@@ -339,13 +339,13 @@ namespace ParserLib
         /// All four patterns are evaluated, and the first one that succeeds, in this order,
         /// supplies group 1. No match returns null, which the caller turns into ParsingException.
         /// </summary>
-        private string tryGetIdFromBannerUrl(string bannerUrl)
+        private string tryGetIdFromPageUrl(string pageUrl)
         {
             string id = null;
-            Match matchWatchStub = Regex.Match(bannerUrl, StringDecryptor.cr(1915186391));
-            Match matchOtherStub = Regex.Match(bannerUrl, StringDecryptor.cr(1915186362));
-            Match matchYoutStub = Regex.Match(bannerUrl, StringDecryptor.cr(1915187052));
-            Match matchYoutStubEmb = Regex.Match(bannerUrl, StringDecryptor.cr(1915187013));
+            Match matchWatchStub = Regex.Match(pageUrl, StringDecryptor.cr(1915186391));
+            Match matchOtherStub = Regex.Match(pageUrl, StringDecryptor.cr(1915186362));
+            Match matchYoutStub = Regex.Match(pageUrl, StringDecryptor.cr(1915187052));
+            Match matchYoutStubEmb = Regex.Match(pageUrl, StringDecryptor.cr(1915187013));
             if (matchWatchStub.Success)
             {
                 id = matchWatchStub.Groups[1].ToString();
@@ -715,9 +715,9 @@ namespace ParserLib
         /// with it. Id, the canonical page URL and sts are each escaped before being formatted into
         /// the embed request.
         /// </summary>
-        private void parseEmb(ref MediaInfo mediaInfo, string bannerSource, string Id)
+        private void parseEmb(ref MediaInfo mediaInfo, string pageSource, string Id)
         {
-            Match matchSts = Regex.Match(bannerSource, StringDecryptor.cr(1915185468));
+            Match matchSts = Regex.Match(pageSource, StringDecryptor.cr(1915185468));
             string sts = matchSts.Groups[1].ToString();
 
             string embRequest = string.Format(StringDecryptor.cr(1915185432), Uri.EscapeDataString(Id), Uri.EscapeDataString(mediaInfo.PageUrl), Uri.EscapeDataString(sts));
@@ -870,15 +870,15 @@ namespace ParserLib
         /// A missing reason gives NeedLoginException, a reason matching the pattern gives
         /// RegionException, and any other reason gives ParsingException.
         /// </summary>
-        private void parsePageResponse(ref MediaInfo mediaInfo, string bannerSource, string Id)
+        private void parsePageResponse(ref MediaInfo mediaInfo, string pageSource, string Id)
         {
             string source = null;
             string unavailableError = null;
 
-            if (!WebParser.getHtmlElement(bannerSource, StringDecryptor.cr(1915186028), StringDecryptor.cr(1915186040), ref source))
-                if (!WebParser.getHtmlElement(bannerSource, StringDecryptor.cr(1915186010), StringDecryptor.cr(1915185978), ref source))
+            if (!WebParser.getHtmlElement(pageSource, StringDecryptor.cr(1915186028), StringDecryptor.cr(1915186040), ref source))
+                if (!WebParser.getHtmlElement(pageSource, StringDecryptor.cr(1915186010), StringDecryptor.cr(1915185978), ref source))
                 {
-                    if (!WebParser.getHtmlElement(bannerSource, StringDecryptor.cr(1915186151), StringDecryptor.cr(1915186113), ref unavailableError))
+                    if (!WebParser.getHtmlElement(pageSource, StringDecryptor.cr(1915186151), StringDecryptor.cr(1915186113), ref unavailableError))
                     {
                         throw new NeedLoginException();
                     }
@@ -891,7 +891,7 @@ namespace ParserLib
 
             try
             {
-                tryParseBannerPage(ref mediaInfo, Id);
+                tryParseVideoData(ref mediaInfo, Id);
 
                 Hashtable urlTable = null;
                 if (tryParseUrlMap(source, ref urlTable))
@@ -914,7 +914,7 @@ namespace ParserLib
         /// rethrows that as a plain Exception. Duration is optional. The thumbnail URL is always
         /// built from the id, wrapped in two fixed parts.
         /// </summary>
-        private void tryParseBannerPage(ref MediaInfo mediaInfo, string Id)
+        private void tryParseVideoData(ref MediaInfo mediaInfo, string Id)
         {
             string videoData = StringDecryptor.cr(1915186136) + Id;
 
