@@ -109,21 +109,21 @@ namespace ParserLib
             // The embed info is the first source. Any exception from parseEmb, or a run that adds
             // no qualities, falls back to parsing the already fetched page. Title, duration or
             // thumbnail set by parseEmb may then be overwritten.
-            bool pageUrlResult = false;
+            bool parsePage = false;
             try
             {
                 parseEmb(ref mediaInfo, responseSource, Id);
             }
             catch
             {
-                pageUrlResult = true;
+                parsePage = true;
             }
 
             // This covers parseEmb finishing without error but finding no known itag.
             if (mediaInfo.QualityInfos.Count <= 0)
-                pageUrlResult = true;
+                parsePage = true;
 
-            if (pageUrlResult)
+            if (parsePage)
             {
                 parsePageResponse(ref mediaInfo, responseSource, Id);
             }
