@@ -372,7 +372,7 @@ namespace ParserLib
         /// </summary>
         public bool TryLogin(string login, string password, ref MediaInfo mediaInfo)
         {
-            bool flag = true;
+            bool loggedIn = true;
             string Url = StringDecryptor.cr(1915186980);
             string responseSource = null;
 
@@ -405,9 +405,9 @@ namespace ParserLib
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
-                flag = false;
+                loggedIn = false;
             }
-            return flag;
+            return loggedIn;
         }
 
         /// <summary>
@@ -506,7 +506,7 @@ namespace ParserLib
         /// </summary>
         private bool tryGetEmbFlv(string requestUrl, ref MediaInfo mediaInfo)
         {
-            bool flag = false;
+            bool redirected = false;
 
             HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(requestUrl);
             if (mediaInfo.Cookie.Cookies == null)
@@ -562,7 +562,7 @@ namespace ParserLib
                             if (!new Uri(mediaUrl).Host.Contains(StringDecryptor.cr(1915190306)) && webResponse.StatusCode == HttpStatusCode.Found)
                             {
                                 redirectUrl = webResponse.Headers[HttpResponseHeader.Location];
-                                flag = true;
+                                redirected = true;
                             }
                         }
                         finally
@@ -571,7 +571,7 @@ namespace ParserLib
                         }
                     }
 
-                    if (flag)
+                    if (redirected)
                     {
                         webRequest = (HttpWebRequest)WebRequest.Create(redirectUrl);
 
@@ -588,7 +588,7 @@ namespace ParserLib
                             mediaInfo.Cookie.Cookies.Add(webResponse.Cookies);
                         }
                     }
-                    return flag;
+                    return redirected;
                 }
             }
         }
@@ -615,7 +615,7 @@ namespace ParserLib
 
         private bool redirectEmbProcess(string goodRequest, ref MediaInfo mediaInfo)
         {
-            bool flag = false;
+            bool redirected = false;
 
             string responseSource = null;
             CookieContainer cookies = mediaInfo.Cookie.Cookies;
@@ -647,7 +647,7 @@ namespace ParserLib
                     if (!new Uri(mediaUrl).Host.Contains(StringDecryptor.cr(1915190306)) && webResponse.StatusCode == HttpStatusCode.Found)
                     {
                         redirectUrl = webResponse.Headers[HttpResponseHeader.Location];
-                        flag = true;
+                        redirected = true;
                     }
                 }
                 finally
@@ -656,7 +656,7 @@ namespace ParserLib
                 }
             }
 
-            if (flag)
+            if (redirected)
             {
                 webRequest = createRequest(mediaUrl, mediaInfo);
 
@@ -664,7 +664,7 @@ namespace ParserLib
                 {
                 }
             }
-            return flag;
+            return redirected;
         }
 
         /// <summary>
@@ -882,9 +882,9 @@ namespace ParserLib
                     {
                         throw new NeedLoginException();
                     }
-                    bool flag = false;
-                    WebParser.isExpressionExist(unavailableError, StringDecryptor.cr(1915186130), ref flag);
-                    if (flag)
+                    bool isRegionError = false;
+                    WebParser.isExpressionExist(unavailableError, StringDecryptor.cr(1915186130), ref isRegionError);
+                    if (isRegionError)
                         throw new RegionException();
                     throw new ParsingException();
                 }
